@@ -1,0 +1,231 @@
+#!/usr/bin/env python3
+"""Stand-in for Google's Admin SDK Directory endpoints that the product calls (Chrome OS devices, users,
+customers, domains, org units), served on 127.0.0.1 from a JSON data file that it also writes changes back to.
+
+Usage: python3 stubs/google_server.py DATA.json [PORT]     (PORT 0 picks a free one; the port is printed)
+
+Data file: {"customers": {ID: customer}, "domains": {ID: [domain]}, "orgunits": {ID: [orgUnit]},
+"devices": {ID: [device]}, "users": {ID: [user]}, "failNext": [{"code": 403, "reason": "quotaExceeded"}]}.
+Each entry of failNext answers one request with that error, so callers' retry paths can be run.
+"""
+import gzip
+import json
+import re
+import sys
+import threading
+from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
+from urllib.parse import parse_qsl, unquote, urlparse
+
+DATA_FILE = sys.argv[1]
+with open(DATA_FILE) as f:
+    DATA = json.load(f)
+LOCK = threading.Lock()
+MANAGED = ("ACTIVE", "DISABLED", "DEPROVISIONED")
+
+
+class Fail(Exception):
+    def __init__(self, code, reason, message):
+        super().__init__(message)
+        self.code, self.reason, self.message = code, reason, message
+
+
+def ou_path(path):
+    return "/" + unquote(path or "").strip("/")
+
+
+def under(path, parent):
+    return parent == "/" or path == parent or path.startswith(parent + "/")
+
+
+def in_range(value, range_text):
+    low, _, high = range_text.partition("..")
+    value = (value or "")[:19]
+    return bool(value) and (not low or value >= low[:19]) and (not high or value <= high[:19])
+
+
+def terms(query):
+    """key:value or key=value terms; a value may be quoted with single quotes."""
+    return re.findall(r"(\w+)([:=])('(?:[^'\\]|\\.)*'|\S+)", query or "")
+
+
+def plain(value):
+    return value[1:-1].replace("\\'", "'") if value.startswith("'") else value
+
+
+def device_matches(device, query):
+    for key, _, value in terms(query):
+        value = plain(value)
+        if key == "id":
+            ok = device.get("serialNumber", "").lower() == value.lower()
+        elif key == "sync":
+            ok = in_range(device.get("lastSync"), value)
+        elif key == "register":
+            ok = in_range(device.get("lastEnrollmentTime"), value)
+        elif key == "status" and value.lower() == "managed":
+            ok = device.get("status") in MANAGED
+        else:
+            ok = str(device.get(key, "")).lower() == value.lower()
+        if not ok:
+            return False
+    return True
+
+
+def user_matches(user, query):
+    for key, _, value in terms(query):
+        value = plain(value)
+        if key == "isArchived":
+            ok = user.get("isArchived", False) == (value.lower() == "true")
+        elif key == "orgUnitPath":
+            ok = under(user.get("orgUnitPath", "/"), ou_path(value))
+        else:
+            ok = str(user.get("primaryEmail" if key == "email" else key, "")).lower() == value.lower()
+        if not ok:
+            return False
+    return True
+
+
+def page(items, args, key, default_size):
+    start = int(args.get("pageToken") or 0)
+    size = int(args.get("maxResults") or default_size)
+    out = {}
+    if items[start:start + size]:
+        out[key] = items[start:start + size]
+    if start + size < len(items):
+        out["nextPageToken"] = str(start + size)
+    return out
+
+
+def find(items, key, value):
+    for item in items:
+        if item.get(key) == value:
+            return item
+    raise Fail(404, "notFound", "Resource Not Found: " + value)
+
+
+def list_devices(args, body, customer):
+    devices = DATA.get("devices", {}).get(customer, [])
+    if args.get("orgUnitPath"):
+        parent = ou_path(args["orgUnitPath"])
+        if args.get("includeChildOrgunits") == "true":
+            devices = [d for d in devices if under(d.get("orgUnitPath", "/"), parent)]
+        else:
+            devices = [d for d in devices if d.get("orgUnitPath", "/") == parent]
+    devices = sorted((d for d in devices if device_matches(d, args.get("query"))), key=lambda d: d.get("serialNumber", ""))
+    return page(devices, args, "chromeosdevices", 100)
+
+
+def move_devices(args, body, customer):
+    target = ou_path(args.get("orgUnitPath"))
+    if target != "/" and target not in [o["orgUnitPath"] for o in DATA.get("orgunits", {}).get(customer, [])]:
+        raise Fail(400, "invalid", "Invalid Input: Inconsistent Orgunit")
+    devices = [find(DATA.get("devices", {}).get(customer, []), "deviceId", i) for i in body.get("deviceIds", [])]
+    for device in devices:
+        device["orgUnitPath"] = target
+    return None
+
+
+def update_device(args, body, customer, device_id):
+    device = find(DATA.get("devices", {}).get(customer, []), "deviceId", device_id)
+    device.update({k: v for k, v in body.items() if v is not None and k != "deviceId"})
+    return device
+
+
+def device_action(args, body, customer, device_id):
+    device = find(DATA.get("devices", {}).get(customer, []), "deviceId", device_id)
+    states = {"disable": "DISABLED", "reenable": "ACTIVE", "deprovision": "DEPROVISIONED"}
+    if body.get("action") not in states:
+        raise Fail(400, "invalid", "Invalid action: " + str(body.get("action")))
+    device["status"] = states[body["action"]]
+    return None
+
+
+def list_users(args, body):
+    users = DATA.get("users", {}).get(args.get("customer"), [])
+    users = sorted((u for u in users if user_matches(u, args.get("query"))), key=lambda u: u.get("primaryEmail", ""))
+    return page(users, args, "users", 100)
+
+
+def update_user(args, body, user_key):
+    everyone = [u for users in DATA.get("users", {}).values() for u in users]
+    user = find(everyone, "id", user_key) if "@" not in user_key else find(everyone, "primaryEmail", user_key)
+    user.update({k: v for k, v in body.items() if v is not None and k != "id"})
+    return user
+
+
+def get_customer(args, body, customer):
+    if customer not in DATA.get("customers", {}):
+        raise Fail(404, "notFound", "Resource Not Found: " + customer)
+    return DATA["customers"][customer]
+
+
+def list_domains(args, body, customer):
+    return {"domains": DATA.get("domains", {}).get(customer, [])}
+
+
+def list_orgunits(args, body, customer):
+    parent = ou_path(args.get("orgUnitPath"))
+    units = [o for o in DATA.get("orgunits", {}).get(customer, []) if o["orgUnitPath"] != parent and under(o["orgUnitPath"], parent)]
+    return {"organizationUnits": units} if units else {}
+
+
+def get_orgunit(args, body, customer, path):
+    return find(DATA.get("orgunits", {}).get(customer, []), "orgUnitPath", ou_path(path))
+
+
+DIRECTORY = "/admin/directory/v1/"
+DEVICES = DIRECTORY + "customer/([^/]+)/devices/chromeos"
+ROUTES = [
+    ("GET", DEVICES, list_devices),
+    ("POST", DEVICES + "/moveDevicesToOu", move_devices),
+    ("PUT", DEVICES + "/([^/]+)", update_device),
+    ("POST", DEVICES + "/([^/]+)/action", device_action),
+    ("GET", DIRECTORY + "users", list_users),
+    ("PUT", DIRECTORY + "users/([^/]+)", update_user),
+    ("GET", DIRECTORY + "customers/([^/]+)", get_customer),
+    ("GET", DIRECTORY + "customer/([^/]+)/domains", list_domains),
+    ("GET", DIRECTORY + "customer/([^/]+)/orgunits", list_orgunits),
+    ("GET", DIRECTORY + "customer/([^/]+)/orgunits/(.+)", get_orgunit),
+]
+
+
+class Handler(BaseHTTPRequestHandler):
+    def handle_any(self):
+        url = urlparse(self.path)
+        args = dict(parse_qsl(url.query))
+        raw = self.rfile.read(int(self.headers.get("Content-Length") or 0))
+        body = json.loads((gzip.decompress(raw) if self.headers.get("Content-Encoding") == "gzip" else raw) or b"{}")
+        try:
+            with LOCK:
+                if DATA.get("failNext"):
+                    fail = DATA["failNext"].pop(0)
+                    raise Fail(fail.get("code", 403), fail.get("reason", "quotaExceeded"), fail.get("message", "Request rate higher than configured."))
+                for method, pattern, action in ROUTES:
+                    match = re.fullmatch(pattern, url.path)
+                    if method == self.command and match:
+                        result = action(args, body, *[unquote(g) for g in match.groups()])
+                        if self.command != "GET":
+                            with open(DATA_FILE, "w") as f:
+                                json.dump(DATA, f, indent=2)
+                        break
+                else:
+                    raise Fail(404, "notFound", "No such method: " + self.command + " " + url.path)
+            self.answer(200, result)
+        except Fail as e:
+            self.answer(e.code, {"error": {"code": e.code, "message": e.message,
+                                           "errors": [{"reason": e.reason, "domain": "global", "message": e.message}]}})
+
+    do_GET = do_POST = do_PUT = handle_any
+
+    def answer(self, code, result):
+        text = b"" if result is None else json.dumps(result).encode()
+        self.send_response(code)
+        self.send_header("Content-Type", "application/json; charset=UTF-8")
+        self.send_header("Content-Length", str(len(text)))
+        self.end_headers()
+        self.wfile.write(text)
+
+
+if __name__ == "__main__":
+    server = ThreadingHTTPServer(("127.0.0.1", int(sys.argv[2]) if len(sys.argv) > 2 else 8765), Handler)
+    print("Google stand-in listening on port %d" % server.server_address[1], flush=True)
+    server.serve_forever()
