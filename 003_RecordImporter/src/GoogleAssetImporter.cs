@@ -55,11 +55,10 @@ namespace RecordImporter
                     break;
                 }
                 ChromeosdevicesResource.ListRequest request = connector.GetDevicesRequest(ou, ChromeosdevicesResource.ListRequest.ProjectionEnum.FULL, parameters, true);
-                ChromeOsDevices devices = GoogleConnector.ExecuteRequest(request, _importRule);
-                while (devices != null && devices.Chromeosdevices != null)
+                foreach (IList<ChromeOsDevice> page in Pages(request))
                 {
                     processProgress.CurrentPage++;
-                    foreach (ChromeOsDevice device in devices.Chromeosdevices)
+                    foreach (ChromeOsDevice device in page)
                     {
                         if (LimitReached(processProgress))
                         {
@@ -71,15 +70,32 @@ namespace RecordImporter
                     }
                     processProgress.OnPageComplete("Import Google devices", _importRule);
 
-                    if (string.IsNullOrEmpty(devices.NextPageToken) || LimitReached(processProgress))
+                    if (LimitReached(processProgress))
                     {
                         break;
                     }
-                    request.PageToken = devices.NextPageToken;
-                    devices = GoogleConnector.ExecuteRequest(request, _importRule);
                 }
             }
             _importRule.TotalProcessed = processProgress.TotalProcessed;
+        }
+
+        /// <summary>
+        /// Each page of the request's devices, sent with the connector's retries. Ends after the last page
+        /// or a failed request; the next page is only fetched when the caller asks for it.
+        /// </summary>
+        private IEnumerable<IList<ChromeOsDevice>> Pages(ChromeosdevicesResource.ListRequest request)
+        {
+            for (ChromeOsDevices devices = GoogleConnector.ExecuteRequest(request, _importRule);
+                devices != null && devices.Chromeosdevices != null;
+                devices = GoogleConnector.ExecuteRequest(request, _importRule))
+            {
+                yield return devices.Chromeosdevices;
+                if (string.IsNullOrEmpty(devices.NextPageToken))
+                {
+                    yield break;
+                }
+                request.PageToken = devices.NextPageToken;
+            }
         }
 
         private bool LimitReached(ProgressOfItemsProcessed processProgress)
@@ -97,19 +113,12 @@ namespace RecordImporter
             {
                 GoogleConnector connector = new GoogleConnector(_importRule, _directoryService);
                 ChromeosdevicesResource.ListRequest request = connector.GetAllDevicesRequest("", ChromeosdevicesResource.ListRequest.ProjectionEnum.FULL, true, false);
-                ChromeOsDevices devices = GoogleConnector.ExecuteRequest(request, _importRule);
-                while (devices != null && devices.Chromeosdevices != null)
+                foreach (IList<ChromeOsDevice> page in Pages(request))
                 {
-                    foreach (ChromeOsDevice device in devices.Chromeosdevices)
+                    foreach (ChromeOsDevice device in page)
                     {
                         ReconcileDevice(device, recon);
                     }
-                    if (string.IsNullOrEmpty(devices.NextPageToken))
-                    {
-                        break;
-                    }
-                    request.PageToken = devices.NextPageToken;
-                    devices = GoogleConnector.ExecuteRequest(request, _importRule);
                 }
             }
             catch (Exception e)
