@@ -64,6 +64,31 @@ namespace MqCenCore
         public OrganizationCollection Organizations => new OrganizationCollection(this);
         public UserAccountCollection UserAccounts => new UserAccountCollection(this);
         public VNLocationCollection Locations => new VNLocationCollection(this);
+        public SettingCollection Settings => new SettingCollection(this);
+    }
+
+    /// <summary>The data file's Settings object: one value per ConfigurationItemManager.Setting name.</summary>
+    public class SettingCollection
+    {
+        private readonly MqCensusSessionCore _session;
+        public SettingCollection(MqCensusSessionCore session) { _session = session; }
+
+        public string GetSettingValue(ConfigurationItemManager.Setting setting) => (string)_session.Data["Settings"]?[setting.ToString()];
+        public int GetSettingValueL(ConfigurationItemManager.Setting setting) => MqCenUtils.IfNullL(GetSettingValue(setting));
+    }
+
+    public static class ConfigurationItemManager
+    {
+        public enum Setting { MailCheckIntervalMins, OutgoingEmailUseSMTPDotNet, OutgoingEmailReplToLine }
+    }
+
+    public static class BRAVOVIOServices
+    {
+        public static class MqMailCheckService
+        {
+            public const string ServiceName = "MqMailCheck";
+            public const string DisplayName = "Mail Check";
+        }
     }
 
     public class VNProjectCollection
@@ -71,13 +96,17 @@ namespace MqCenCore
         private readonly MqCensusSessionCore _session;
         public VNProjectCollection(MqCensusSessionCore session) { _session = session; }
         public VNProject Get(VNProject.ProjTemplate template) => new VNProject(_session, template);
+
+        /// <summary>The projects the data file holds.</summary>
+        public List<VNProject> GetAll() => ((JObject)_session.Data["Projects"]).Properties()
+            .Select(p => new VNProject(_session, (VNProject.ProjTemplate)Array.IndexOf(VNProject.Names, p.Name))).ToList();
     }
 
     public class VNProject
     {
         /// <summary>census is the Assets project under its older name.</summary>
-        public enum ProjTemplate { Assets = 1, census = Assets, ConfigurationItems, UserAccounts }
-        private static readonly string[] Names = { "", "Assets", "ConfigurationItems", "UserAccounts" };
+        public enum ProjTemplate { Assets = 1, census = Assets, ConfigurationItems, UserAccounts, HelpDesk }
+        internal static readonly string[] Names = { "", "Assets", "ConfigurationItems", "UserAccounts", "HelpDesk" };
 
         public VNProject(MqCensusSessionCore session, ProjTemplate template)
         {
@@ -118,6 +147,9 @@ namespace MqCenCore
 
         public int[] GetIDs(ConditionExpressionCollection cond) => GetRecords(cond, 0, false).Select(r => r.ID).ToArray();
         public int GetCount(ConditionExpressionCollection cond) => GetRecords(cond, 0, false).Count;
+
+        /// <summary>-5555 when no record matches.</summary>
+        public int GetFirstID(SQLStatementBuilder sql) => All.Where(sql.Matches).Select(r => r.ID).DefaultIfEmpty(-5555).First();
 
         public DtsRecord AddRecord(FieldValueCollection vals)
         {
@@ -572,5 +604,63 @@ namespace MqCenCore
                 return "";
             }
         }
+    }
+
+    public static class HDTicket
+    {
+        public static class DtsFields
+        {
+            public static readonly DtsField CreatedFromExtEntity = new DtsField("CreatedFromExtEntity");
+            public static readonly DtsField Title = new DtsField("Title");
+            public static readonly DtsField Description = new DtsField("Description");
+            public static readonly DtsField RequestorEmail = new DtsField("RequestorEmail");
+        }
+    }
+
+    /// <summary>The outgoing mail server: the data file's SMTPSettings object.</summary>
+    public class SMTPSettings
+    {
+        public string Host { get; set; }
+        public int Port { get; set; } = 25;
+        public string Username { get; set; }
+        public string Password { get; set; }
+        public string LoginDomain { get; set; }
+        public bool EnableTLS { get; set; }
+        public bool EnableSsl { get; set; }
+        public string Oauth2 { get; set; }
+
+        public void LoadFromDB(MqCensusSessionCore session, bool loadPassword)
+        {
+            string password = Password;
+            Newtonsoft.Json.JsonConvert.PopulateObject(session.Data["SMTPSettings"].ToString(), this);
+            if (!loadPassword)
+                Password = password;
+        }
+    }
+
+    /// <summary>A queued outgoing mail. Address lists are separated by ';', Attachments holds ';'-separated paths.</summary>
+    public class MqBaseMail
+    {
+        public int ID { get; set; }
+        public string From { get; set; }
+        public string Recipients { get; set; }
+        public string CC { get; set; }
+        public string BCC { get; set; }
+        public string ReplyTo { get; set; }
+        public string Subject { get; set; }
+        public string BodyText { get; set; }
+        public bool HTMLBody { get; set; }
+        public string Attachments { get; set; } = "";
+        public bool RequireReceipt { get; set; }
+    }
+
+    /// <summary>A project's outgoing mail queue: the project's OutgoingMail list.</summary>
+    public class OutgoingMailQueue
+    {
+        private readonly JArray _mails;
+        public OutgoingMailQueue(VNProject project) { _mails = (JArray)(project.Data["OutgoingMail"] ?? (project.Data["OutgoingMail"] = new JArray())); }
+
+        public List<MqBaseMail> GetAll() => _mails.ToObject<List<MqBaseMail>>();
+        public void Delete(int id) => _mails.Where(m => (int)m["ID"] == id).ToList().ForEach(m => m.Remove());
     }
 }

@@ -40,4 +40,21 @@ namespace MqUtilsNET
             JsonConvert.SerializeObject(value, Formatting.Indented, new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore });
         public static string SurroundSingleQuote(string value) => "'" + value.Replace("'", "\\'") + "'";
     }
+
+    public class MqException : Exception
+    {
+        public MqException(string message) : base(message) { }
+    }
+
+    public static class Email
+    {
+        /// <summary>"Ann &lt;a@x&gt;" gives the display name Ann and the address a@x; a bare address has no display name.</summary>
+        public static void Parse(string text, ref string dispName, ref string email)
+        {
+            text = text.Trim();
+            int open = text.LastIndexOf('<');
+            dispName = open > 0 ? text.Substring(0, open).Trim().Trim('"') : "";
+            email = open >= 0 ? text.Substring(open + 1).TrimEnd('>').Trim() : text;
+        }
+    }
 }

@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.RegularExpressions;
 using MqCenCore;
 using Newtonsoft.Json;
 
@@ -50,5 +51,19 @@ namespace VNDBUtils
             }
             return op == ">=" ? c >= 0 : c == 0;
         }
+    }
+
+    /// <summary>LIKE conditions (% any text, _ one character, case-insensitive) joined with AND.</summary>
+    public class SQLStatementBuilder
+    {
+        private readonly List<Func<DtsRecord, bool>> _conditions = new List<Func<DtsRecord, bool>>();
+
+        public void AddLikeCondition(DtsField field, string pattern, bool not)
+        {
+            Regex like = new Regex("^" + Regex.Escape(pattern).Replace("%", ".*").Replace("_", ".") + "$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+            _conditions.Add(rec => like.IsMatch(Convert.ToString(rec.GetFieldValue(field.ID)) ?? "") != not);
+        }
+
+        public bool Matches(DtsRecord rec) => _conditions.All(c => c(rec));
     }
 }

@@ -75,6 +75,7 @@ namespace MqMailCheck
                         MqEventLog.LogInformation("Processing message " + cont + " of " + unprocessedEmails.Count + " with UID '" + uid +
                             "'. (ProcessIntegration - Integrating e-mails marked as unprocessed)");
                         cont++;
+                        ProcessEmails(GetEmailsFromUIDs(incomingEmailProtocol, new List<string> { uid }), false, true);
                     }
                 }
                 else
@@ -359,6 +360,22 @@ namespace MqMailCheck
             }
 
             return shouldProcess;
+        }
+
+        /// <summary>
+        /// Fetches e-mails by UID through the client of the mailbox's protocol.
+        /// </summary>
+        private List<MqEMail> GetEmailsFromUIDs(EmailProtocol protocol, List<string> uids)
+        {
+            switch (protocol)
+            {
+                case EmailProtocol.IMAP:
+                    return new IMAPClient(_mailIntegration, _integrParams).GetEmailsFromUIDs(uids);
+                case EmailProtocol.MAPI:
+                    return new MAPIClient(_mailIntegration, _integrParams).GetEmailsFromUIDs(uids);
+                default:
+                    return new POPClient(_mailIntegration, _integrParams).GetEmailsFromUIDs(uids);
+            }
         }
 
         /// <summary>

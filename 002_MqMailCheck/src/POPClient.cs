@@ -55,5 +55,12 @@ namespace MqMailCheck
             }
         }
 
+        internal List<MqEMail> GetEmailsFromUIDs(List<string> uids)
+        {
+            ChilkatHelper chilkatHelper = new ChilkatHelper(_integration);
+            chilkatHelper.InitializeChilkatManager();
+            return chilkatHelper.GetEmailsFromUIDs(uids, false, true, null, _integrParams);
+        }
+
     }
 }
