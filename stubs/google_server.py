@@ -1,26 +1,36 @@
 #!/usr/bin/env python3
 """Stand-in for Google's Admin SDK Directory endpoints that the product calls (Chrome OS devices, users,
-customers, domains, org units), served on 127.0.0.1 from a JSON data file that it also writes changes back to.
+customers, domains, org units), its OAuth endpoints (consent given at once, tokens issued) and Drive's file
+upload, served on 127.0.0.1 from a JSON data file that it also writes changes back to.
 
 Usage: python3 stubs/google_server.py DATA.json [PORT]     (PORT 0 picks a free one; the port is printed)
 
 Data file: {"customers": {ID: customer}, "domains": {ID: [domain]}, "orgunits": {ID: [orgUnit]},
-"devices": {ID: [device]}, "users": {ID: [user]}, "failNext": [{"code": 403, "reason": "quotaExceeded"}]}.
+"devices": {ID: [device]}, "users": {ID: [user]}, "failNext": [{"code": 403, "reason": "quotaExceeded"}]};
+it adds "tokens" (the access tokens issued) and "drive" (the files uploaded, content in base64).
 Each entry of failNext answers one request with that error, so callers' retry paths can be run.
 """
+import base64
+import email
 import gzip
 import json
 import re
+import secrets
 import sys
 import threading
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
-from urllib.parse import parse_qsl, unquote, urlparse
+from urllib.parse import parse_qsl, unquote, urlencode, urlparse
 
 DATA_FILE = sys.argv[1]
 with open(DATA_FILE) as f:
     DATA = json.load(f)
 LOCK = threading.Lock()
 MANAGED = ("ACTIVE", "DISABLED", "DEPROVISIONED")
+CODES = {}
+
+
+class Redirect(str):
+    pass
 
 
 class Fail(Exception):
@@ -172,6 +182,33 @@ def get_orgunit(args, body, customer, path):
     return find(DATA.get("orgunits", {}).get(customer, []), "orgUnitPath", ou_path(path))
 
 
+def consent(args, body):
+    code = secrets.token_urlsafe(12)
+    CODES[code] = args.get("redirect_uri")
+    uri = args.get("redirect_uri", "")
+    return Redirect(uri + ("&" if "?" in uri else "?") + urlencode({"code": code, "state": args.get("state", "")}))
+
+
+def token(args, body):
+    if body.get("grant_type") == "authorization_code" and CODES.pop(body.get("code"), None) != body.get("redirect_uri"):
+        raise Fail(400, "invalid_grant", "Unknown authorization code")
+    issued = {"access_token": secrets.token_urlsafe(16), "token_type": "Bearer", "expires_in": 3600,
+              "refresh_token": body.get("refresh_token") or secrets.token_urlsafe(16)}
+    DATA.setdefault("tokens", []).append(issued["access_token"])
+    return issued
+
+
+def upload(args, body):
+    if args.get("access_token") not in DATA.get("tokens", []):
+        raise Fail(401, "authError", "Invalid Credentials")
+    meta, content = body.get_payload()
+    data = content.get_payload(decode=True)
+    file = dict(json.loads(meta.get_payload(decode=True)), id="F%d" % (len(DATA.get("drive", [])) + 1),
+                mimeType=content.get_content_type(), size=len(data), content=base64.b64encode(data).decode())
+    DATA.setdefault("drive", []).append(file)
+    return {"kind": "drive#file", "id": file["id"], "name": file.get("name"), "mimeType": file["mimeType"]}
+
+
 DIRECTORY = "/admin/directory/v1/"
 DEVICES = DIRECTORY + "customer/([^/]+)/devices/chromeos"
 ROUTES = [
@@ -185,15 +222,26 @@ ROUTES = [
     ("GET", DIRECTORY + "customer/([^/]+)/domains", list_domains),
     ("GET", DIRECTORY + "customer/([^/]+)/orgunits", list_orgunits),
     ("GET", DIRECTORY + "customer/([^/]+)/orgunits/(.+)", get_orgunit),
+    ("GET", "/o/oauth2/auth", consent),
+    ("POST", "/token", token),
+    ("POST", "/upload/drive/v3/files", upload),
 ]
 
 
 class Handler(BaseHTTPRequestHandler):
+    protocol_version = "HTTP/1.1"  # keeps connections open: a client that reuses one finds it still there
+
     def handle_any(self):
         url = urlparse(self.path)
         args = dict(parse_qsl(url.query))
+        args.setdefault("access_token", self.headers.get("Authorization", "")[len("Bearer "):])
         raw = self.rfile.read(int(self.headers.get("Content-Length") or 0))
-        body = json.loads((gzip.decompress(raw) if self.headers.get("Content-Encoding") == "gzip" else raw) or b"{}")
+        raw = gzip.decompress(raw) if self.headers.get("Content-Encoding") == "gzip" else raw
+        kind = self.headers.get("Content-Type", "")
+        if kind.startswith("multipart/"):
+            body = email.message_from_bytes(b"Content-Type: " + kind.encode() + b"\r\n\r\n" + raw)
+        else:
+            body = dict(parse_qsl(raw.decode())) if kind.startswith("application/x-www-form") else json.loads(raw or b"{}")
         try:
             with LOCK:
                 if DATA.get("failNext"):
@@ -217,6 +265,12 @@ class Handler(BaseHTTPRequestHandler):
     do_GET = do_POST = do_PUT = handle_any
 
     def answer(self, code, result):
+        if isinstance(result, Redirect):
+            self.send_response(302)
+            self.send_header("Location", result)
+            self.send_header("Content-Length", "0")
+            self.end_headers()
+            return
         text = b"" if result is None else json.dumps(result).encode()
         self.send_response(code)
         self.send_header("Content-Type", "application/json; charset=UTF-8")

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Web;
 using System.Web.Mvc;
 using Microsoft.IdentityModel.Protocols.OpenIdConnect;
-using Microsoft.Owin.Security;
 using Google.Apis.Auth.Mvc;
 using System.Threading;
 
@@ -129,6 +128,12 @@ namespace ServiceCensusCore.Controllers
             {
                 throw e;
             }
+        }
+
+        [HttpGet]
+        public ActionResult SyncInProgress()
+        {
+            return View(VIEW_SYNC_IN_PROGRESS);
         }
 
         [HttpPost]
@@ -444,6 +449,7 @@ namespace ServiceCensusCore.Controllers
                         var gc = gsuiteclient.GetGoogleConnector_OpenSession(id);
                         gc.ActionExecuter.ExecutePendingActions();
                     }
+                    response = new StandardResponse { Result = true, Redirect = "", Message = "Pending actions executed." };
                 }
 
                 session.CloseSession();
