@@ -74,6 +74,7 @@ namespace Chilkat
     public class MailMan
     {
         private Pop3Client _pop;
+        private IList<string> _uidls;
 
         public string SmtpHost { get; set; }
         public int SmtpPort { get; set; } = 25;
@@ -131,13 +132,17 @@ namespace Chilkat
             }
         }
 
-        public List<string> GetUidls() => Pop.GetMessageUids().ToList();
-        public Email FetchEmail(string uidl) => new Email(Pop.GetMessage(Pop.GetMessageUids().IndexOf(uidl)));
+        /// <summary>The session's UIDLs, listed once per session.</summary>
+        private IList<string> Uidls => _uidls ?? (_uidls = Pop.GetMessageUids());
+
+        public List<string> GetUidls() => Uidls.ToList();
+        public Email FetchEmail(string uidl) => new Email(Pop.GetMessage(Uidls.IndexOf(uidl)));
 
         public void Pop3EndSession()
         {
             _pop?.Disconnect(true);
             _pop = null;
+            _uidls = null;
         }
     }
 

@@ -28,7 +28,8 @@ namespace MqMailCheck
         {
             try
             {
-                return GetEmailsFromUIDs(_integration.GetNewEmailUIDs(new VNMapiMailbox(_integration.Mailbox).GetMessages().Select(m => m.EntryID)));
+                List<VNEmail> messages = new VNMapiMailbox(_integration.Mailbox).GetMessages();
+                return ToMqEMails(messages, _integration.GetNewEmailUIDs(messages.Select(m => m.EntryID)));
             }
             catch (Exception exc)
             {
@@ -39,7 +40,12 @@ namespace MqMailCheck
 
         internal List<MqEMail> GetEmailsFromUIDs(List<string> uids)
         {
-            return new VNMapiMailbox(_integration.Mailbox).GetMessages().Where(m => uids.Contains(m.EntryID)).Select(m => new MqEMail
+            return ToMqEMails(new VNMapiMailbox(_integration.Mailbox).GetMessages(), uids);
+        }
+
+        private static List<MqEMail> ToMqEMails(List<VNEmail> messages, List<string> uids)
+        {
+            return messages.Where(m => uids.Contains(m.EntryID)).Select(m => new MqEMail
             {
                 UID = m.EntryID,
                 MessageIDHeader = string.IsNullOrEmpty(m.MessageID) ? "" : "<" + m.MessageID + ">",
