@@ -154,7 +154,7 @@ namespace Tests
                 Assert.Equal("{\"Result\":true,\"Redirect\":\"\",\"Message\":\"OUs updated\"}", all.ToString());
                 Assert.Equal("/Staff", (string)app.Env.Device("D2")["orgUnitPath"]);
 
-                StandardResponse some = app.GSuite().UpdateDevicesOU(new RequestSetDevicesOU { AssetIDs = new[] { 4, 6 }, OU = "/Lost" }).Result;
+                StandardResponse some = app.GSuite().UpdateDevicesOU(new RequestSetDevicesOU { AssetIDs = new[] { 1, 6 }, OU = "/Lost" }).Result;
                 Assert.Equal((true, "Some OUs NOT updated"), (some.Result, some.Message));
                 Assert.Equal("/Lost", (string)app.Env.Device("D3")["orgUnitPath"]);
                 Assert.False(app.GSuite().UpdateDevicesOU(new RequestSetDevicesOU { AssetIDs = new[] { 6 }, OU = "/Lost" }).Result.Result);
@@ -195,7 +195,7 @@ namespace Tests
                 Assert.True(app.GSuite().OnLostDevices(new RequestSetDevicesOU { AssetIDs = new[] { 2 } }).Result.Result);
                 Assert.Equal("DISABLED", (string)app.Env.Device("D1")["status"]);
 
-                app.Env.Edit("platform.json", p => { p["Projects"]["Assets"]["Records"][2]["Location"] = "Room 7"; p["Projects"]["Assets"]["Records"][3]["PendingAction"] = "DisableDeviceOnLost"; });
+                app.Env.Edit("platform.json", p => { p["Projects"]["Assets"]["Records"][2]["Location"] = "Room 7"; p["Projects"]["Assets"]["Records"][0]["PendingAction"] = "DisableDeviceOnLost"; });
                 app.GSuite().UpdateDevice(new AssetRequest { ID = 3, ExternalID = "D2" }).Wait();
                 Assert.Equal("Room 7", (string)app.Env.Device("D2")["annotatedLocation"]);
                 StandardResponse pending = app.GSuite().ExecutePendingActions().Result;

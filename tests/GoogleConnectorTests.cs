@@ -102,16 +102,18 @@ namespace Tests
                 env.Run(gc => gc.SyncDevices(new ImportProcessParameters()));
                 JObject platform = env.Read("platform.json");
                 JArray assets = Records(platform, "Assets");
-                Assert.Equal(new[] { "D1", "D2", "D3", "D4" }, assets.Skip(1).Select(a => (string)a["ExternalID"]));
-                Assert.Equal(new[] { "/Students", "/Students/Grade1", "/Staff", "/Staff" }, assets.Skip(1).Select(a => (string)a["Organizational_Unit"]));
-                Assert.Equal(new[] { "Active", "Active", "Active", "Retired" }, assets.Skip(1).Select(a => (string)a["State"]));
-                Assert.All(assets.Skip(1), a => Assert.Equal(1, (int)a["IntegrationSource"]));
+                // asset 1 (SN003, no device ID yet) is linked to D3, not doubled
+                Assert.Equal(new[] { "SN003", "SN001", "SN002", "SN004" }, assets.Select(a => (string)a["SerialNumber"]));
+                Assert.Equal(new[] { "D3", "D1", "D2", "D4" }, assets.Select(a => (string)a["ExternalID"]));
+                Assert.Equal(new[] { "/Staff", "/Students", "/Students/Grade1", "/Staff" }, assets.Select(a => (string)a["Organizational_Unit"]));
+                Assert.Equal(new[] { "Active", "Active", "Active", "Retired" }, assets.Select(a => (string)a["State"]));
+                Assert.All(assets, a => Assert.Equal(1, (int)a["IntegrationSource"]));
                 Assert.Equal(4, platform.SelectToken("Projects.Assets.Choices.Organizational_Unit").Count());
-                Assert.Equal(4, (int)Config(env)["Total_Added2"]);
+                Assert.Equal(new[] { 3, 1 }, new[] { "Total_Added2", "Total_Synchronized2" }.Select(f => (int)Config(env)[f]));
 
                 env.Edit("platform.json", Rule("MaxToProcess", 3));
                 env.Run(gc => gc.SyncDevices(new ImportProcessParameters()));
-                Assert.Equal(5, Records(env.Read("platform.json"), "Assets").Count);
+                Assert.Equal(4, Records(env.Read("platform.json"), "Assets").Count);
                 Assert.Equal(new[] { 3, 0, 3 }, new[] { "Total_Processed2", "Total_Added2", "Total_Synchronized2" }.Select(f => (int)Config(env)[f]));
             }
         }

@@ -10,7 +10,7 @@ namespace RecordImporter
 {
     /// <summary>
     /// Imports the Chrome OS devices of a Google tenant as assets: one asset record per device,
-    /// matched by the device ID kept in the asset's ExternalID.
+    /// matched by the device ID kept in the asset's ExternalID, else by serial number on an asset with no device ID yet.
     /// </summary>
     public class GoogleAssetImporter
     {
@@ -64,7 +64,7 @@ namespace RecordImporter
                         {
                             break;
                         }
-                        SaveAsset(device, _projAssets.Records.GetRecordWithExternalID(device.DeviceId));
+                        SaveAsset(device, _projAssets.Records.GetRecordWithExternalID(device.DeviceId) ?? GetAssetWithSerialNumber(device, true));
                         processProgress.LastItemProcessed = device.SerialNumber;
                         processProgress.TotalProcessed++;
                     }
@@ -134,11 +134,8 @@ namespace RecordImporter
                 return; // already linked
             }
 
-            ConditionExpressionCollection cond = new ConditionExpressionCollection();
-            cond.AndEquals(_projAssets.Fields.GetField(Asset.DtsFields.SerialNumber), device.SerialNumber);
-            List<DtsRecord> found = _projAssets.Records.GetRecords(cond, 1, false);
-
-            if (found.Count == 0)
+            DtsRecord found = GetAssetWithSerialNumber(device, false);
+            if (found == null)
             {
                 SaveAsset(device, null);
                 if (recon.ReportDetails)
@@ -151,13 +148,26 @@ namespace RecordImporter
                 FieldValueCollection vals = _projAssets.FieldValuesToSave();
                 vals.Add(Asset.DtsFields.ExternalID, device.DeviceId);
                 vals.Add(Asset.DtsFields.IntegrationSource, _importRule.ID);
-                found[0].Update(vals, false);
+                found.Update(vals, false);
                 _importRule.TotalSynchronized++;
                 if (recon.ReportDetails)
                 {
-                    _importRule.Logger.LogInformation("Linked asset " + found[0].ID + " with device SN:" + device.SerialNumber);
+                    _importRule.Logger.LogInformation("Linked asset " + found.ID + " with device SN:" + device.SerialNumber);
                 }
             }
+        }
+
+        /// <summary>The first asset with the device's serial number; with unlinkedOnly, one that holds no device ID yet.</summary>
+        private DtsRecord GetAssetWithSerialNumber(ChromeOsDevice device, bool unlinkedOnly)
+        {
+            ConditionExpressionCollection cond = new ConditionExpressionCollection();
+            cond.AndEquals(_projAssets.Fields.GetField(Asset.DtsFields.SerialNumber), device.SerialNumber);
+            if (unlinkedOnly)
+            {
+                cond.AndEquals(_projAssets.Fields.GetField(Asset.DtsFields.ExternalID), "");
+            }
+            List<DtsRecord> found = _projAssets.Records.GetRecords(cond, 1, false);
+            return found.Count == 0 ? null : found[0];
         }
 
         private void SaveAsset(ChromeOsDevice device, DtsRecord assetRec)

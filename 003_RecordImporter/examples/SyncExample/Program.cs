@@ -23,6 +23,11 @@ namespace SyncExample
             }
 
             ImportRule importRule = ImportRuleCollection.Get(int.Parse(args[1]), session);
+            if (importRule == null)
+            {
+                Console.WriteLine("There is no integration " + args[1] + ".");
+                return 1;
+            }
             DirectoryService directoryService = new DirectoryService(new BaseClientService.Initializer { BaseUri = args[0], ApplicationName = "SyncExample" });
             GoogleConnector connector = new GoogleConnector(importRule, directoryService);
 
