@@ -127,7 +127,7 @@ namespace Tests
         public void SyncDevices_RunsEachIntegration_ThenShowsSyncInProgress()
         {
             using (App app = new App(g => g["devices"]["C02"] = JArray.Parse("[{deviceId:'E1',serialNumber:'SN101',status:'ACTIVE',orgUnitPath:'/'}]"),
-                p => Records(p, "ConfigurationItems").Add(JObject.Parse("{ID:2,Type:'Google',TenantID:'C02',Enabled:1,Source_Filter_1:''}"))))
+                p => Records(p, "ConfigurationItems").Merge(JArray.Parse("[{ID:2,Type:'Google',TenantID:'C02',Enabled:1,Source_Filter_1:''},{ID:3,Type:'Google',TenantID:'C03',Enabled:0}]"))))
             {
                 app.Authorize(1);
                 app.Authorize(2);
