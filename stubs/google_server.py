@@ -1,13 +1,15 @@
-#!/usr/bin/env python3
+#!/usr/bin/python3
 """Stand-in for Google's Admin SDK Directory endpoints that the product calls (Chrome OS devices, users,
-customers, domains, org units), its OAuth endpoints (consent given at once, tokens issued) and Drive's file
-upload, served on 127.0.0.1 from a JSON data file that it also writes changes back to.
+customers, domains, org units), its OAuth endpoints (consent given at once, tokens issued; with the scope openid,
+an id_token for the consent's login_hint, signed RS256 with a key made at start and served at oauth2/v3/certs)
+and Drive's file upload, served on 127.0.0.1 from a JSON data file that it also writes changes back to.
 
-Usage: python3 stubs/google_server.py DATA.json [PORT]     (PORT 0 picks a free one; the port is printed)
+Usage: /usr/bin/python3 stubs/google_server.py DATA.json [PORT]     (PORT 0 picks a free one; the port is printed)
+Needs Debian's python3-jwt and python3-cryptography.
 
 Data file: {"customers": {ID: customer}, "domains": {ID: [domain]}, "orgunits": {ID: [orgUnit]},
 "devices": {ID: [device]}, "users": {ID: [user]}, "failNext": [{"code": 403, "reason": "quotaExceeded"}]};
-it adds "tokens" (the access tokens issued) and "drive" (the files uploaded, content in base64).
+it adds "tokens" and "refreshTokens" (the access and refresh tokens issued) and "drive" (the files uploaded, content in base64).
 Each entry of failNext answers one request with that error, so callers' retry paths can be run.
 """
 import base64
@@ -18,8 +20,12 @@ import re
 import secrets
 import sys
 import threading
+import time
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 from urllib.parse import parse_qsl, unquote, urlencode, urlparse
+
+import jwt
+from cryptography.hazmat.primitives.asymmetric import rsa
 
 DATA_FILE = sys.argv[1]
 with open(DATA_FILE) as f:
@@ -27,6 +33,8 @@ with open(DATA_FILE) as f:
 LOCK = threading.Lock()
 MANAGED = ("ACTIVE", "DISABLED", "DEPROVISIONED")
 CODES = {}
+KEY = rsa.generate_private_key(public_exponent=65537, key_size=2048)
+KEY_ID = secrets.token_hex(8)
 
 
 class Redirect(str):
@@ -184,18 +192,39 @@ def get_orgunit(args, body, customer, path):
 
 def consent(args, body):
     code = secrets.token_urlsafe(12)
-    CODES[code] = args.get("redirect_uri")
+    CODES[code] = args
     uri = args.get("redirect_uri", "")
     return Redirect(uri + ("&" if "?" in uri else "?") + urlencode({"code": code, "state": args.get("state", "")}))
 
 
 def token(args, body):
-    if body.get("grant_type") == "authorization_code" and CODES.pop(body.get("code"), None) != body.get("redirect_uri"):
+    grant = body.get("grant_type")
+    asked = CODES.pop(body.get("code"), None) if grant == "authorization_code" else None
+    if grant == "authorization_code" and (asked is None or asked.get("redirect_uri") != body.get("redirect_uri")):
         raise Fail(400, "invalid_grant", "Unknown authorization code")
+    if grant != "authorization_code" and (grant != "refresh_token" or body.get("refresh_token") not in DATA.get("refreshTokens", [])):
+        raise Fail(400, "invalid_grant", "Unknown grant type or refresh token")
     issued = {"access_token": secrets.token_urlsafe(16), "token_type": "Bearer", "expires_in": 3600,
               "refresh_token": body.get("refresh_token") or secrets.token_urlsafe(16)}
     DATA.setdefault("tokens", []).append(issued["access_token"])
+    if asked is not None:
+        DATA.setdefault("refreshTokens", []).append(issued["refresh_token"])
+        if "openid" in asked.get("scope", "").split():
+            issued["id_token"] = id_token(asked)
     return issued
+
+
+def id_token(asked):
+    user = find([u for users in DATA.get("users", {}).values() for u in users], "primaryEmail", asked.get("login_hint", ""))
+    now = int(time.time())
+    claims = {"iss": "https://accounts.google.com", "aud": asked.get("client_id"), "sub": user["id"], "iat": now,
+              "exp": now + 3600, "email": user["primaryEmail"], "name": user.get("name", {}).get("fullName")}
+    return jwt.encode(claims, KEY, algorithm="RS256", headers={"kid": KEY_ID})
+
+
+def certs(args, body):
+    key = json.loads(jwt.algorithms.RSAAlgorithm.to_jwk(KEY.public_key()))
+    return {"keys": [dict(key, kid=KEY_ID, alg="RS256", use="sig")]}
 
 
 def upload(args, body):
@@ -224,6 +253,7 @@ ROUTES = [
     ("GET", DIRECTORY + "customer/([^/]+)/orgunits/(.+)", get_orgunit),
     ("GET", "/o/oauth2/auth", consent),
     ("POST", "/token", token),
+    ("GET", "/oauth2/v3/certs", certs),
     ("POST", "/upload/drive/v3/files", upload),
 ]
 
@@ -259,8 +289,9 @@ class Handler(BaseHTTPRequestHandler):
                     raise Fail(404, "notFound", "No such method: " + self.command + " " + url.path)
             self.answer(200, result)
         except Fail as e:
-            self.answer(e.code, {"error": {"code": e.code, "message": e.message,
-                                           "errors": [{"reason": e.reason, "domain": "global", "message": e.message}]}})
+            self.answer(e.code, {"error": e.reason, "error_description": e.message} if url.path == "/token" else
+                        {"error": {"code": e.code, "message": e.message,
+                                   "errors": [{"reason": e.reason, "domain": "global", "message": e.message}]}})
 
     do_GET = do_POST = do_PUT = handle_any
 

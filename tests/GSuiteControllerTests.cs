@@ -11,6 +11,7 @@ using System.Web.Routing;
 using Google.Apis.Auth.OAuth2.Responses;
 using MqCenCore;
 using MqCenCore.WebRequestEntity;
+using Microsoft.IdentityModel.Tokens;
 using Newtonsoft.Json.Linq;
 using ServiceCensusCore.Controllers;
 using ServiceCensusCore.RequestEntities;
@@ -89,6 +90,20 @@ namespace Tests
             public string Setup(int id, string query = "") => ((RedirectResult)GSuite("GSuite/SetupAuthentication/" + id + query).SetupAuthentication(id).Result).Url;
 
             public void Authorize(int id = 1) => Assert.Equal("/connect/Success.html", GSuite(Consent(Setup(id)).Substring(Site.Length)).SetupAuthentication(id).Result is RedirectResult r ? r.Url : null);
+
+            /// <summary>An id_token for teacher@ that the stand-in issues to the client: consent with login_hint, then token.</summary>
+            public string IdToken(string clientId)
+            {
+                using (HttpClient http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }))
+                {
+                    string back = Site + "cb";
+                    Uri answer = http.GetAsync(Env.BaseUri + "o/oauth2/auth?scope=openid%20email&login_hint=teacher@school.example&client_id=" + clientId + "&redirect_uri=" + back).Result.Headers.Location;
+                    FormUrlEncodedContent form = new FormUrlEncodedContent(new Dictionary<string, string> { { "grant_type", "authorization_code" }, { "code", HttpUtility.ParseQueryString(answer.Query)["code"] }, { "redirect_uri", back } });
+                    return (string)JObject.Parse(http.PostAsync(Env.BaseUri + "token", form).Result.Content.ReadAsStringAsync().Result)["id_token"];
+                }
+            }
+
+            public string LogOn(string idToken) => GSuite("GSuite/LogOn", new NameValueCollection { { "id_token", idToken } }).LogOn().Url;
 
             public JArray Assets => Records(Env.Read("platform.json"), "Assets");
             public JObject Asset(int id) => (JObject)Assets.Single(a => (int)a["ID"] == id);
@@ -221,10 +236,13 @@ namespace Tests
                 JObject file = (JObject)app.Env.Read("google.json")["drive"].Single();
                 Assert.Equal(("Census.txt", "census report"), ((string)file["name"], Encoding.UTF8.GetString(Convert.FromBase64String((string)file["content"]))));
 
-                string claims = Convert.ToBase64String(Encoding.UTF8.GetBytes("{\"sub\":\"u2\",\"email\":\"teacher@school.example\"}")).TrimEnd('=');
-                NameValueCollection form = new NameValueCollection { { "id_token", "eyJhbGciOiJub25lIn0." + claims + "." } };
-                Assert.Equal("/connect/Home.htm?user=2", app.GSuite("GSuite/LogOn", form).LogOn().Url);
+                string idToken = app.IdToken("census-test");
+                Assert.Equal("/connect/Home.htm?user=2", app.LogOn(idToken));
                 Assert.NotNull(Records(app.Env.Read("platform.json"), "UserAccounts")[1]["LastSignIn"]);
+                string[] parts = idToken.Split('.');
+                string renamed = Base64UrlEncoder.Encode(Base64UrlEncoder.Decode(parts[1]).Replace("\"Teacher\"", "\"Mallory\""));
+                Assert.Equal("/connect/", app.LogOn(parts[0] + "." + renamed + "." + parts[2]));
+                Assert.Equal("/connect/", app.LogOn(app.IdToken("other-client")));
                 Assert.Equal("/connect/", app.GSuite("GSuite/LogOn").LogOn().Url);
             }
         }

@@ -35,7 +35,7 @@ namespace Tests
             Edit("platform.json", editPlatform);
             Environment.SetEnvironmentVariable("MQ_LOGON_FILE", Path.Combine(Dir, "logon.json"));
 
-            _server = Process.Start(new ProcessStartInfo("python3", "\"" + Path.Combine(Root, "stubs", "google_server.py") + "\" google.json 0")
+            _server = Process.Start(new ProcessStartInfo("/usr/bin/python3", "\"" + Path.Combine(Root, "stubs", "google_server.py") + "\" google.json 0")
             {
                 WorkingDirectory = Dir, UseShellExecute = false, RedirectStandardOutput = true
             });

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IdentityModel.Tokens.Jwt;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
@@ -10,6 +9,7 @@ using System.Threading.Tasks;
 using System.Web;
 using System.Web.Mvc;
 using Google.Apis.Admin.Directory.directory_v1;
+using Google.Apis.Auth;
 using Google.Apis.Auth.Mvc;
 using Google.Apis.Auth.OAuth2;
 using Google.Apis.Auth.OAuth2.Flows;
@@ -52,8 +52,9 @@ namespace GSuiteAPI
         }
 
         /// <summary>
-        /// The user of a Google sign-in, from the OpenID Connect id_token that it posts (or puts in the query).
-        /// Null without one.
+        /// The user of a Google sign-in, from the OpenID Connect id_token that it posts (or puts in the query), once
+        /// the token's signature (the certificates at GOOGLE_BASE_URI), audience (GOOGLE_CLIENT_ID), issuer and
+        /// expiry are verified. Null without one, or when it fails.
         /// </summary>
         public static ExternalLogonInfo GetLogonInfo(HttpRequestBase request)
         {
@@ -62,13 +63,21 @@ namespace GSuiteAPI
             {
                 return null;
             }
-            JwtSecurityToken token = new JwtSecurityTokenHandler().ReadJwtToken(idToken);
-            return new ExternalLogonInfo
+            try
             {
-                Email = token.Claims.FirstOrDefault(c => c.Type == "email")?.Value,
-                Name = token.Claims.FirstOrDefault(c => c.Type == "name")?.Value,
-                ExternalID = token.Subject
-            };
+                GoogleJsonWebSignature.Payload token = JsonWebSignature.VerifySignedTokenAsync<GoogleJsonWebSignature.Payload>(idToken, new SignedTokenVerificationOptions
+                {
+                    CertificatesUrl = (Setting("GOOGLE_BASE_URI") ?? "https://www.googleapis.com/") + "oauth2/v3/certs",
+                    TrustedAudiences = { Setting("GOOGLE_CLIENT_ID") },
+                    TrustedIssuers = { "https://accounts.google.com", "accounts.google.com" }
+                }).GetAwaiter().GetResult();
+                return new ExternalLogonInfo { Email = token.Email, Name = token.Name, ExternalID = token.Subject };
+            }
+            catch (InvalidJwtException e)
+            {
+                MqEventLog.LogError(e);
+                return null;
+            }
         }
 
         /// <summary>
