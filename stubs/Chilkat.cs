@@ -136,7 +136,17 @@ namespace Chilkat
         private IList<string> Uidls => _uidls ?? (_uidls = Pop.GetMessageUids());
 
         public List<string> GetUidls() => Uidls.ToList();
-        public Email FetchEmail(string uidl) => new Email(Pop.GetMessage(Uidls.IndexOf(uidl)));
+        /// <summary>The message with that UIDL, or null (with LastErrorText) when the mailbox does not hold it.</summary>
+        public Email FetchEmail(string uidl)
+        {
+            int index = Uidls.IndexOf(uidl);
+            if (index < 0)
+            {
+                LastErrorText = "No message with UIDL " + uidl + " in the mailbox.";
+                return null;
+            }
+            return new Email(Pop.GetMessage(index));
+        }
 
         public void Pop3EndSession()
         {
@@ -167,7 +177,19 @@ namespace Chilkat
             return _folder.Search(range, MailKit.Search.SearchQuery.All).Select(u => u.Id.ToString()).ToList();
         }
 
-        public Email FetchSingle(string uid) => new Email(_folder.GetMessage(UniqueId.Parse(uid)));
+        /// <summary>The message with that UID, or null (with LastErrorText) when the mailbox does not hold it.</summary>
+        public Email FetchSingle(string uid)
+        {
+            try
+            {
+                return new Email(_folder.GetMessage(UniqueId.Parse(uid)));
+            }
+            catch (MessageNotFoundException e)
+            {
+                LastErrorText = e.Message;
+                return null;
+            }
+        }
         public void Disconnect() => _client.Disconnect(true);
 
         private bool Try(Action action)

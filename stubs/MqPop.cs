@@ -67,14 +67,21 @@ namespace MqPop
 
         /// <summary>
         /// Fetches each UID through imap when one is given, else over POP. headersOnly leaves the bodies out;
-        /// endSession closes the POP or IMAP session afterwards. In Debug mode each e-mail is logged.
+        /// endSession closes the POP or IMAP session afterwards. In Debug mode each e-mail is logged. A message that the
+        /// mailbox no longer holds is logged and left out.
         /// </summary>
         public List<MqEMail> GetEmailsFromUIDs(List<string> uids, bool headersOnly, bool endSession, Imap imap, MailIntegrationParameters integrParams)
         {
             List<MqEMail> mails = new List<MqEMail>();
             foreach (string uid in uids)
             {
-                MqEMail mail = MqEMail.FromMime(uid, (imap != null ? imap.FetchSingle(uid) : _mailMan.FetchEmail(uid)).Mime);
+                Chilkat.Email fetched = imap != null ? imap.FetchSingle(uid) : _mailMan.FetchEmail(uid);
+                if (fetched == null)
+                {
+                    MqEventLog.LogError("E-mail " + uid + " not fetched: " + (imap != null ? imap.LastErrorText : _mailMan.LastErrorText));
+                    continue;
+                }
+                MqEMail mail = MqEMail.FromMime(uid, fetched.Mime);
                 if (headersOnly)
                     mail.Body = "";
                 if (integrParams != null && integrParams.Debug)

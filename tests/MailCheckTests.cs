@@ -182,20 +182,25 @@ namespace Tests
         }
 
         [Fact]
-        public void EmailsMarkedUnprocessed_AreIntegrated()
+        public void EmailsMarkedUnprocessed_AreIntegrated_PastOnesNoLongerOnTheServer()
         {
             using (MailEnv env = new MailEnv())
             {
-                env.Deliver("imap", "old", "carol@census.test", "imap@census.test", "Old", "14 Dec 2025 10:00:00 +0000");
-                env.Process(2);
-                Assert.Empty(env.Titles);
-                string uid = env.Emails(2).Properties().Single().Name;
-                env.Edit(d => d["Projects"]["HelpDesk"]["MailIntegrations"][1]["Emails"][uid]["State"] = "Unprocessed");
+                foreach (int integration in new[] { 1, 2 })
+                {
+                    string user = integration == 1 ? "pop" : "imap";
+                    env.Deliver(user, "old-" + user, "carol@census.test", user + "@census.test", "Old " + user, "14 Dec 2025 10:00:00 +0000");
+                    env.Process(integration);
+                    string uid = env.Emails(integration).Properties().Single().Name;
+                    // a stale UID (its message gone from the server) ahead of the real one
+                    env.Edit(d => d["Projects"]["HelpDesk"]["MailIntegrations"][integration - 1]["Emails"] =
+                        new JObject { ["999"] = new JObject { ["State"] = "Unprocessed" }, [uid] = new JObject { ["State"] = "Unprocessed" } });
 
-                env.Process(2);
+                    env.Process(integration);
 
-                Assert.Equal(new[] { "Old" }, env.Titles);
-                Assert.Equal("Processed", (string)env.Emails(2)[uid]["State"]);
+                    Assert.Equal("Processed", (string)env.Emails(integration)[uid]["State"]);
+                }
+                Assert.Equal(new[] { "Old pop", "Old imap" }, env.Titles);
             }
         }
 
