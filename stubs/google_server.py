@@ -35,6 +35,7 @@ MANAGED = ("ACTIVE", "DISABLED", "DEPROVISIONED")
 CODES = {}
 KEY = rsa.generate_private_key(public_exponent=65537, key_size=2048)
 KEY_ID = secrets.token_hex(8)
+CERTS = {"keys": [dict(json.loads(jwt.algorithms.RSAAlgorithm.to_jwk(KEY.public_key())), kid=KEY_ID, alg="RS256", use="sig")]}
 
 
 class Redirect(str):
@@ -198,11 +199,12 @@ def consent(args, body):
 
 
 def token(args, body):
-    grant = body.get("grant_type")
-    asked = CODES.pop(body.get("code"), None) if grant == "authorization_code" else None
-    if grant == "authorization_code" and (asked is None or asked.get("redirect_uri") != body.get("redirect_uri")):
-        raise Fail(400, "invalid_grant", "Unknown authorization code")
-    if grant != "authorization_code" and (grant != "refresh_token" or body.get("refresh_token") not in DATA.get("refreshTokens", [])):
+    asked = None
+    if body.get("grant_type") == "authorization_code":
+        asked = CODES.pop(body.get("code"), None)
+        if asked is None or asked.get("redirect_uri") != body.get("redirect_uri"):
+            raise Fail(400, "invalid_grant", "Unknown authorization code")
+    elif body.get("grant_type") != "refresh_token" or body.get("refresh_token") not in DATA.get("refreshTokens", []):
         raise Fail(400, "invalid_grant", "Unknown grant type or refresh token")
     issued = {"access_token": secrets.token_urlsafe(16), "token_type": "Bearer", "expires_in": 3600,
               "refresh_token": body.get("refresh_token") or secrets.token_urlsafe(16)}
@@ -223,8 +225,7 @@ def id_token(asked):
 
 
 def certs(args, body):
-    key = json.loads(jwt.algorithms.RSAAlgorithm.to_jwk(KEY.public_key()))
-    return {"keys": [dict(key, kid=KEY_ID, alg="RS256", use="sig")]}
+    return CERTS
 
 
 def upload(args, body):

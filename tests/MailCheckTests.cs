@@ -191,6 +191,7 @@ namespace Tests
                     string user = integration == 1 ? "pop" : "imap";
                     env.Deliver(user, "old-" + user, "carol@census.test", user + "@census.test", "Old " + user, "14 Dec 2025 10:00:00 +0000");
                     env.Process(integration);
+                    Assert.DoesNotContain("Old " + user, env.Titles);
                     string uid = env.Emails(integration).Properties().Single().Name;
                     // a stale UID (its message gone from the server) ahead of the real one
                     env.Edit(d => d["Projects"]["HelpDesk"]["MailIntegrations"][integration - 1]["Emails"] =
