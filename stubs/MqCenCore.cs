@@ -277,12 +277,10 @@ namespace MqCenCore
         private readonly MqCensusSessionCore _session;
         public ConfigurationItemCollection(MqCensusSessionCore session) { _session = session; }
 
-        /// <summary>The IDs of the enabled Google integrations.</summary>
         public int[] GetGoogleIntegrationIDs()
         {
             ConditionExpressionCollection cond = new ConditionExpressionCollection();
             cond.AndEquals(ConfigurationItem.DtsFields.Type, "Google");
-            cond.AndEquals(new DtsField("Enabled"), 1);
             return _session.Projects.Get(VNProject.ProjTemplate.ConfigurationItems).Records.GetIDs(cond);
         }
     }

@@ -246,10 +246,16 @@ namespace Tests
         [Fact]
         public void CheckAssetSyncIsHealthy_NotifiesWhenTheLastRunIsOld()
         {
-            using (TestEnv env = new TestEnv(editPlatform: Rule("LastRun", DateTime.Now.AddDays(-5))))
+            using (TestEnv env = new TestEnv(editPlatform: p =>
+            {
+                Rule("LastRun", DateTime.Now.AddDays(-5))(p);
+                Records(p, "ConfigurationItems").Add(JObject.Parse("{ID:2,Type:'Google',TenantID:'C02',Enabled:0,LastRun:'2026-01-01T00:00:00'}"));
+            }))
             {
                 MqCensusSessionCore session = env.Open();
-                Assert.Contains("... NOT OK", GoogleConnector.CheckAssetSyncIsHealthy(session));
+                string log = GoogleConnector.CheckAssetSyncIsHealthy(session);
+                Assert.Contains("... NOT OK", log);
+                Assert.Contains("The integration is not enabled and was last run on:", log);
                 session.CloseSession();
                 Assert.Equal("Google Asset Sync May not be all good", (string)env.Read("platform.json")["Notifications"].Single()["Subject"]);
             }

@@ -46,9 +46,10 @@ namespace GSuiteAPI
 
         internal static string Setting(string name) => Environment.GetEnvironmentVariable(name);
 
+        /// <summary>The IDs of the Google integrations whose import rule is enabled; a disabled one is passed by.</summary>
         public static int[] GetIntegrationIDs(MqCensusSessionCore session)
         {
-            return session.ConfigurationItems.GetGoogleIntegrationIDs();
+            return session.ConfigurationItems.GetGoogleIntegrationIDs().Where(id => ImportRuleCollection.Get(id, session)?.Enabled == true).ToArray();
         }
 
         /// <summary>
