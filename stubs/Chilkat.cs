@@ -74,6 +74,7 @@ namespace Chilkat
     public class MailMan
     {
         private Pop3Client _pop;
+        private SmtpClient _smtp;
         private IList<string> _uidls;
 
         public string SmtpHost { get; set; }
@@ -90,25 +91,28 @@ namespace Chilkat
         public bool PopSsl { get; set; }
         public string LastErrorText { get; private set; }
 
-        /// <summary>True when the server accepted the mail; otherwise LastErrorText tells why.</summary>
+        /// <summary>
+        /// True when the server accepted the mail; otherwise LastErrorText tells why. The SMTP connection stays
+        /// open for the next mail until CloseSmtpConnection.
+        /// </summary>
         public bool SendEmail(Email email)
         {
             try
             {
-                using (SmtpClient client = new SmtpClient())
+                if (_smtp == null || !_smtp.IsConnected)
                 {
-                    client.ServerCertificateValidationCallback = (s, c, h, e) => true;
-                    client.Connect(SmtpHost, SmtpPort, SmtpSsl ? SecureSocketOptions.SslOnConnect : StartTLS ? SecureSocketOptions.StartTls : SecureSocketOptions.None);
-                    if (!string.IsNullOrEmpty(SmtpUsername) && client.Capabilities.HasFlag(SmtpCapabilities.Authentication))
+                    _smtp = new SmtpClient();
+                    _smtp.ServerCertificateValidationCallback = (s, c, h, e) => true;
+                    _smtp.Connect(SmtpHost, SmtpPort, SmtpSsl ? SecureSocketOptions.SslOnConnect : StartTLS ? SecureSocketOptions.StartTls : SecureSocketOptions.None);
+                    if (!string.IsNullOrEmpty(SmtpUsername) && _smtp.Capabilities.HasFlag(SmtpCapabilities.Authentication))
                     {
                         if (!string.IsNullOrEmpty(OAuth2AccessToken))
-                            client.Authenticate(new SaslMechanismOAuth2(SmtpUsername, OAuth2AccessToken));
+                            _smtp.Authenticate(new SaslMechanismOAuth2(SmtpUsername, OAuth2AccessToken));
                         else
-                            client.Authenticate(new NetworkCredential(SmtpUsername, SmtpPassword));
+                            _smtp.Authenticate(new NetworkCredential(SmtpUsername, SmtpPassword));
                     }
-                    client.Send(email.ToMime());
-                    client.Disconnect(true);
                 }
+                _smtp.Send(email.ToMime());
                 return true;
             }
             catch (Exception e)
@@ -116,6 +120,13 @@ namespace Chilkat
                 LastErrorText = e.Message;
                 return false;
             }
+        }
+
+        public bool CloseSmtpConnection()
+        {
+            if (_smtp != null && _smtp.IsConnected)
+                _smtp.Disconnect(true);
+            return true;
         }
 
         private Pop3Client Pop

@@ -89,7 +89,7 @@ namespace Tests
         private static Timer ServiceTimer => (Timer)typeof(Service).GetField("_timer", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
 
         [Fact]
-        public void OnStart_TimesTheChecksFromTheSetting_OnStopStopsThem()
+        public void OnStart_TimesTheChecksFromTheSetting_AFailedCheckTimesTheNext_OnStopStopsThem()
         {
             using (MailEnv env = new MailEnv())
             {
@@ -103,6 +103,13 @@ namespace Tests
                 env.Edit(d => d["Settings"]["MailCheckIntervalMins"] = "0");
                 service.Start();
                 Assert.False(ServiceTimer.Enabled);
+
+                // A check that fails at its end (the data file is held by another reader, so saving it throws)
+                // still times the next one.
+                using (new FileStream(Path.Combine(env.Dir, "platform.json"), FileMode.Open, FileAccess.Read, FileShare.Read))
+                    typeof(Service).GetMethod("ExecuteTimer", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { null, null });
+                Assert.True(ServiceTimer.Enabled);
+                service.Stop();
             }
         }
 

@@ -234,6 +234,7 @@ namespace MqMailCheck
                     }
                     else
                         MqEventLog.LogInformation("The email to " + sendToEmail + " was NOT SENT successful.");
+                    mailMan.CloseSmtpConnection();
                 }
             }
             catch(Exception exc)

@@ -94,17 +94,26 @@ namespace MqMailCheck
         private static void ExecuteTimer(object source, ElapsedEventArgs e)
         {
             // Stopping first keeps further Elapsed events from being raised while this handler
-            // runs. Starting again at the end restarts the full interval.
+            // runs. Starting again at the end restarts the full interval, also after a failed check,
+            // unless OnStop ran meanwhile.
             _timer.Stop();
 
             IncomingMailMonitor incomingMainMonitor = new IncomingMailMonitor();
             _runningState.Running = true;
             incomingMainMonitor.ParentThread = _runningState;
-            incomingMainMonitor.Start();
+            try
+            {
+                incomingMainMonitor.Start();
 
-            GC.Collect();
+                GC.Collect();
+            }
+            catch (Exception exc)
+            {
+                MqEventLog.LogError(exc);
+            }
 
-            _timer.Start();
+            if (_runningState.Running)
+                _timer.Start();
         }
 
         protected override void OnStop()

@@ -50,6 +50,7 @@ namespace MqMailCheck
 
                 }
             }
+            mm.CloseSmtpConnection();
         }
 
         private MailMan GetMailsSettings(SMTPSettings settings)
