@@ -134,6 +134,7 @@ namespace Tests
 
                 Assert.False(app.GSuite().CountDevices(1).Result.Result);
                 Assert.Equal("/connect/GSuite/NotEnabled.htm", app.GSuite().ExecutePendingActions().Result.Redirect);
+                Assert.Equal("/connect/GSuite/NotEnabled.htm", ((RedirectResult)app.GSuite().SyncDevices(1).Result).Url);
                 Assert.StartsWith(app.Env.BaseUri + "o/oauth2/auth?", ((RedirectResult)app.GSuite().SyncUsers().Result).Url);
             }
         }

@@ -76,6 +76,7 @@ namespace ServiceCensusCore.Controllers
             catch (Exception ex)
             {
                 MqUtilsNET.MqEventLog.LogError(ex);
+                rv = Redirect("/connect/GSuite/NotEnabled.htm");
             }
 
             return rv;
@@ -225,7 +226,7 @@ namespace ServiceCensusCore.Controllers
 
                             GoogleConnector googleConnector = gsuiteclient.GetGoogleConnector_OpenSession(integrationRecID);
 
-                            if (googleConnector.OnLostDevices(new int[] { assetId }))
+                            if (googleConnector.OnLostDevices(request.AssetIDs))
                             {
                                 response.Result = true;
                                 response.Redirect = "";
@@ -256,14 +257,15 @@ namespace ServiceCensusCore.Controllers
             {
                 MqCenCore.MqCensusSessionCore session = new MqCenCore.MqCensusSessionCore();
                 MqCenCore.VNLogonInfoFile viLogonInfo = new MqCenCore.VNLogonInfoFile(MqCenCore.VNLogonInfoFile.GetServiceLogonInfoFile());
-                session.OpenTrustedSession(viLogonInfo.User, viLogonInfo.CenSessionFile, "TRUSTED_SESSION_KEY_PLACEHOLDER");
+                if (session.OpenTrustedSession(viLogonInfo.User, viLogonInfo.CenSessionFile, "TRUSTED_SESSION_KEY_PLACEHOLDER"))
+                {
+                    GSuiteClient gsuiteclient = new GSuiteClient(session);
+                    gsuiteclient.Reset(integrationRecID);
 
-                GSuiteClient gsuiteclient = new GSuiteClient(session);
-                gsuiteclient.Reset(integrationRecID);
-
-                response.Result = true;
-                response.Redirect = "";
-                response.Message = "";
+                    response.Result = true;
+                    response.Redirect = "";
+                    response.Message = "";
+                }
 
                 session.CloseSession();
             }
@@ -338,7 +340,8 @@ namespace ServiceCensusCore.Controllers
 
         async Task<StandardResponse> Sync(int onlyIntegrationRecID, int[] fieldsToSync, params MqCenCore.ImportRule.ImportEntityType[] syncEntities)
         {
-            var response = new StandardResponse { Result = true, Redirect="", Message = "Sync done." };
+            var failure = new StandardResponse { Result = false, Redirect = "/connect/GSuite/NotEnabled.htm", Message = "Problems synchronizing devices. See event log for more information." };
+            var response = failure;
 
             try
             {
@@ -348,6 +351,7 @@ namespace ServiceCensusCore.Controllers
 
                 if (session.OpenTrustedSession(viLogonInfo.User, viLogonInfo.CenSessionFile, "TRUSTED_SESSION_KEY_PLACEHOLDER"))
                 {
+                    response = new StandardResponse { Result = true, Redirect="", Message = "Sync done." };
                     int[] recIDs;
                     if (onlyIntegrationRecID == 0)
                         recIDs = GSuiteClient.GetIntegrationIDs(session);
@@ -386,7 +390,7 @@ namespace ServiceCensusCore.Controllers
             catch (Exception ex)
             {
                 MqUtilsNET.MqEventLog.LogError(ex);
-
+                response = failure;
             }
             return response;
         }
@@ -401,24 +405,29 @@ namespace ServiceCensusCore.Controllers
 
             MqCenCore.VNLogonInfoFile viLogonInfo = new MqCenCore.VNLogonInfoFile(MqCenCore.VNLogonInfoFile.GetServiceLogonInfoFile());
 
-            if (session.OpenTrustedSession(viLogonInfo.User, viLogonInfo.CenSessionFile, "TRUSTED_SESSION_KEY_PLACEHOLDER"))
+            try
             {
-                GSuiteClient gsuiteclient = new GSuiteClient(session);
-
-                DtsRecord assetRecord = session.Projects.Get((VNProject.ProjTemplate)VNProject.ProjTemplate.census).Records.GetRecord(asset.ID, false);
-
-                if (assetRecord != null)
+                if (session.OpenTrustedSession(viLogonInfo.User, viLogonInfo.CenSessionFile, "TRUSTED_SESSION_KEY_PLACEHOLDER"))
                 {
-                    int integrationRecID = assetRecord.GetFieldValueL(MqCenCore.Asset.DtsFields.IntegrationSource);
+                    GSuiteClient gsuiteclient = new GSuiteClient(session);
 
-                    GoogleConnector googleConnector = gsuiteclient.GetGoogleConnector_OpenSession(integrationRecID);
+                    DtsRecord assetRecord = session.Projects.Get((VNProject.ProjTemplate)VNProject.ProjTemplate.census).Records.GetRecord(asset.ID, false);
 
-                    if (googleConnector != null)
-                        googleConnector.UpdateDeviceInGoogle(assetRecord, false, false);
+                    if (assetRecord != null)
+                    {
+                        int integrationRecID = assetRecord.GetFieldValueL(MqCenCore.Asset.DtsFields.IntegrationSource);
+
+                        GoogleConnector googleConnector = gsuiteclient.GetGoogleConnector_OpenSession(integrationRecID);
+
+                        if (googleConnector != null)
+                            googleConnector.UpdateDeviceInGoogle(assetRecord, false, false);
+                    }
                 }
             }
-
-            session.CloseSession();
+            finally
+            {
+                session.CloseSession();
+            }
 
             return response;
         }
@@ -528,7 +537,8 @@ namespace ServiceCensusCore.Controllers
         [HttpGet]
         public async Task<StandardResponse> SyncOUs(int id)
         {
-            var response = new StandardResponse { Result = true, Redirect = "", Message = "Sync done." };
+            var failure = new StandardResponse { Result = false, Redirect = "/connect/GSuite/NotEnabled.htm", Message = "Problems synchronizing devices. See event log for more information." };
+            var response = failure;
 
             try
             {
@@ -538,6 +548,7 @@ namespace ServiceCensusCore.Controllers
 
                 if (session.OpenTrustedSession(viLogonInfo.User, viLogonInfo.CenSessionFile, "TRUSTED_SESSION_KEY_PLACEHOLDER"))
                 {
+                    response = new StandardResponse { Result = true, Redirect = "", Message = "Sync done." };
                     int[] recIDs;
                     if (id == 0)
                         recIDs = GSuiteClient.GetIntegrationIDs(session);
@@ -559,7 +570,7 @@ namespace ServiceCensusCore.Controllers
             catch (Exception ex)
             {
                 MqUtilsNET.MqEventLog.LogError(ex);
-
+                response = failure;
             }
             return response;
         }
@@ -595,7 +606,7 @@ namespace ServiceCensusCore.Controllers
                             gc.CountDevices();
                         }
 
-                        response.Result = rs;
+                        response.Result &= rs;
                     }
                 }
 
