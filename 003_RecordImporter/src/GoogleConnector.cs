@@ -589,7 +589,7 @@ namespace RecordImporter
                     }
                     else
                     {
-                        log += "\nThe integration is not enabled and was last run on:" + importRule.ScheduledTask.LastRun;
+                        log += "\nThe integration is not enabled and was last run on:" + importRule?.ScheduledTask.LastRun;
                     }
                 }
 
@@ -735,14 +735,14 @@ namespace RecordImporter
                 org.ExternalID = customerID;
 
                 // NOT ALWAYS GOING TO HAVE THIS INFO
-                org.Name = customer.PostalAddress.OrganizationName;
+                org.Name = customer.PostalAddress?.OrganizationName;
 
                 if (string.IsNullOrEmpty(org.Name))
                 {
                     org.Name = "Organization: " + org.Email;
                 }
 
-                string countryName = VNLocationCollection.GetCountryName(customer.PostalAddress.CountryCode);
+                string countryName = VNLocationCollection.GetCountryName(customer.PostalAddress?.CountryCode);
 
                 if (!string.IsNullOrEmpty(countryName))
                 {
