@@ -65,16 +65,16 @@ namespace MqMailCheck
                 ProcessIncoming(incomingEmailProtocol);
 
                 var unprocessedEmails = _mailIntegration.GetUnprocessedEmails();
-                var cont = 1;
+                var messageNumber = 1;
                 if (unprocessedEmails.Count > 0)
                 {
                     MqEventLog.LogInformation("Integrating '" + unprocessedEmails.Count +
                         "' e-mail(s) that were marked as 'unprocessed' by the Integrity process.");
                     foreach (string uid in unprocessedEmails)
                     {
-                        MqEventLog.LogInformation("Processing message " + cont + " of " + unprocessedEmails.Count + " with UID '" + uid +
+                        MqEventLog.LogInformation("Processing message " + messageNumber + " of " + unprocessedEmails.Count + " with UID '" + uid +
                             "'. (ProcessIntegration - Integrating e-mails marked as unprocessed)");
-                        cont++;
+                        messageNumber++;
                         ProcessEmails(GetEmailsFromUIDs(incomingEmailProtocol, new List<string> { uid }), false, true);
                     }
                 }
@@ -389,8 +389,8 @@ namespace MqMailCheck
             switch (protocol)
             {
                 case EmailProtocol.POP:
-                    POPClient poppFacade = new POPClient(_mailIntegration, _integrParams);
-                    poppFacade.ProcessIncomingEmails(this);
+                    POPClient popClient = new POPClient(_mailIntegration, _integrParams);
+                    popClient.ProcessIncomingEmails(this);
                     break;
                 case EmailProtocol.IMAP:
                     IMAPClient imapClient = new IMAPClient(_mailIntegration, _integrParams);
@@ -398,10 +398,10 @@ namespace MqMailCheck
                     break;
                 case EmailProtocol.MAPI:
                     MAPIClient mapiClient = new MAPIClient(_mailIntegration, _integrParams);
-                    List<MqEMail> lisMails = mapiClient.ProcessIncomingEmails();
-                    if (lisMails.Count > 0)
+                    List<MqEMail> lstMails = mapiClient.ProcessIncomingEmails();
+                    if (lstMails.Count > 0)
                     {
-                        ProcessEmails(lisMails, false, true);
+                        ProcessEmails(lstMails, false, true);
                     }
 
                     break;

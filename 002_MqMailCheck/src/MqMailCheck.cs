@@ -98,12 +98,12 @@ namespace MqMailCheck
             // unless OnStop ran meanwhile.
             _timer.Stop();
 
-            IncomingMailMonitor incomingMainMonitor = new IncomingMailMonitor();
+            IncomingMailMonitor incomingMailMonitor = new IncomingMailMonitor();
             _runningState.Running = true;
-            incomingMainMonitor.ParentThread = _runningState;
+            incomingMailMonitor.ParentThread = _runningState;
             try
             {
-                incomingMainMonitor.Start();
+                incomingMailMonitor.Start();
 
                 GC.Collect();
             }

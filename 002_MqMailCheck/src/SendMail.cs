@@ -84,27 +84,27 @@ namespace MqMailCheck
         /// </summary>
         private Email CreateMail(MqBaseMail mail)
         {
-            Email NewEmail = new Email
+            Email newEmail = new Email
             {
                 From = mail.From                
             };
 
-            SetCC(NewEmail, mail);
+            SetCC(newEmail, mail);
 
-            NewEmail.Subject = mail.Subject;
+            newEmail.Subject = mail.Subject;
             if (mail.HTMLBody)
-                NewEmail.SetHtmlBody(mail.BodyText);
+                newEmail.SetHtmlBody(mail.BodyText);
             else
-                NewEmail.Body = mail.BodyText;
+                newEmail.Body = mail.BodyText;
 
-            SetAttachments(NewEmail, mail);
+            SetAttachments(newEmail, mail);
             
-            SetRecipients(NewEmail, mail);
-            SetBCC(NewEmail, mail);
+            SetRecipients(newEmail, mail);
+            SetBCC(newEmail, mail);
 
-            NewEmail.ReplyTo = mail.ReplyTo;
-            NewEmail.ReturnReceipt = mail.RequireReceipt;
-            return NewEmail;
+            newEmail.ReplyTo = mail.ReplyTo;
+            newEmail.ReturnReceipt = mail.RequireReceipt;
+            return newEmail;
         }
 
         /// <summary>
@@ -145,18 +145,18 @@ namespace MqMailCheck
             }
         }
 
-        private  void SetCC(Email NewEmail, MqBaseMail cc)
+        private  void SetCC(Email newEmail, MqBaseMail mail)
         {
-            if (!string.IsNullOrEmpty(cc.CC))
+            if (!string.IsNullOrEmpty(mail.CC))
             {
-                var listOfCCs = cc.CC.Split(';');
+                var listOfCCs = mail.CC.Split(';');
                 foreach (var recipient in listOfCCs)
                 {
 
                     string email = string.Empty;
                     string dispName = string.Empty;
                     MqUtilsNET.Email.Parse(recipient, ref dispName, ref email);
-                    NewEmail.AddCC(dispName, email);
+                    newEmail.AddCC(dispName, email);
 
                 }
             }
