@@ -84,9 +84,7 @@ namespace ServiceCensusCore.Controllers
         [HttpGet]
         public async Task<ActionResult> ChomeOSDevicesToXML()
         {
-            ActionResult rv = await SyncDevices(0);
-
-            return rv;
+            return await SyncDevices(0);
         }
         public RedirectResult LogOn()
         {
@@ -152,7 +150,7 @@ namespace ServiceCensusCore.Controllers
 
                 if (session.OpenTrustedSession(viLogonInfo.User, viLogonInfo.CenSessionFile, "TRUSTED_SESSION_KEY_PLACEHOLDER"))
                 {
-                    MqCenCore.VNProject target = session.Projects.Get((VNProject.ProjTemplate)VNProject.ProjTemplate.census);
+                    MqCenCore.VNProject target = session.Projects.Get(VNProject.ProjTemplate.census);
                     List<int> processed = new List<int>();
 
                     GSuiteClient gSuiteClient = new GSuiteClient(session);
@@ -216,7 +214,7 @@ namespace ServiceCensusCore.Controllers
 
                     if (session.OpenTrustedSession(viLogonInfo.User, viLogonInfo.CenSessionFile, "TRUSTED_SESSION_KEY_PLACEHOLDER"))
                     {
-                        MqCenCore.VNProject target = session.Projects.Get((VNProject.ProjTemplate)VNProject.ProjTemplate.census);
+                        MqCenCore.VNProject target = session.Projects.Get(VNProject.ProjTemplate.census);
                         DtsRecord assetRecord = target.Records.GetRecord(assetId, false);
 
                         if (assetRecord != null)
@@ -411,7 +409,7 @@ namespace ServiceCensusCore.Controllers
                 {
                     GSuiteClient gsuiteclient = new GSuiteClient(session);
 
-                    DtsRecord assetRecord = session.Projects.Get((VNProject.ProjTemplate)VNProject.ProjTemplate.census).Records.GetRecord(asset.ID, false);
+                    DtsRecord assetRecord = session.Projects.Get(VNProject.ProjTemplate.census).Records.GetRecord(asset.ID, false);
 
                     if (assetRecord != null)
                     {
@@ -447,7 +445,7 @@ namespace ServiceCensusCore.Controllers
 
                 if (session.OpenTrustedSession(viLogonInfo.User, viLogonInfo.CenSessionFile, "TRUSTED_SESSION_KEY_PLACEHOLDER"))
                 {
-                    MqCenCore.VNProject target = session.Projects.Get((VNProject.ProjTemplate)VNProject.ProjTemplate.census);
+                    MqCenCore.VNProject target = session.Projects.Get(VNProject.ProjTemplate.census);
 
                     int[] integrationsIDs = GSuiteClient.GetIntegrationIDs(session);
 
