@@ -465,11 +465,11 @@ namespace RecordImporter
             string logging = "";
             try
             {
-                SystemNotificationSender n = new SystemNotificationSender(session);
+                SystemNotificationSender sender = new SystemNotificationSender(session);
 
                 if (!AssetSyncIsHealthy(session, out logging))
                 {
-                    n.Send("Google Asset Sync May not be all good",
+                    sender.Send("Google Asset Sync May not be all good",
                         "Please verify the synchronization of Google assets is functioning correctly in the computer:\n" +
                         "<Local Computer Info>" + logging + "\n" +
                         "Please attend.");
@@ -557,22 +557,22 @@ namespace RecordImporter
                             int totalActiveFromSource = projAssets.Records.GetCount(cond);
                             log += "\nTotal active in the assets project from this Google source:" + totalActiveFromSource;
 
-                            int active_Log_Dif_Percentage = 0;
+                            int recentlySyncedPercentage = 0;
                             if (totalActiveFromSource > 0)
                             {
                                 // This is the share of active assets from this source that were
                                 // imported recently. For example, 140 imported out of 200 active
                                 // gives 70, which just passes. With no active assets the value
                                 // stays 0, which is below 70 and flagged.
-                                active_Log_Dif_Percentage = Math.Abs((totalAssetsImportedFrom * 100) / totalActiveFromSource);
+                                recentlySyncedPercentage = Math.Abs((totalAssetsImportedFrom * 100) / totalActiveFromSource);
                             }
-                            if (active_Log_Dif_Percentage >= 70)
+                            if (recentlySyncedPercentage >= 70)
                             {
-                                log += "\nThe % of assets synchronized recently (" + active_Log_Dif_Percentage + ") vs the total active is close...OK";
+                                log += "\nThe % of assets synchronized recently (" + recentlySyncedPercentage + ") vs the total active is close...OK";
                             }
                             else
                             {
-                                log += "\nThe % of assets synchronized recently (" + active_Log_Dif_Percentage + ") vs the total active is NOT close. " +
+                                log += "\nThe % of assets synchronized recently (" + recentlySyncedPercentage + ") vs the total active is NOT close. " +
                                     "Maybe this is Not OK unless these assets are retired in Google but not in BRAVOVIO.";
                                 notOK = true;
                             }
@@ -1385,10 +1385,10 @@ namespace RecordImporter
                         GoogleDevice device = new GoogleDevice(googleDevice, _importRule, _session);
                         if (device.LoadFromAsset_ToUpdateInGoogle(asset, true, onlyUpdateIfGoogleValueEmpty))
                         {    
-                            ChromeOsDevice gAsset = _directoryService.Chromeosdevices
+                            ChromeOsDevice updatedDevice = _directoryService.Chromeosdevices
                                 .Update(device.Device, _importRule.TenantID, device.Device.DeviceId)
                                 .Execute();
-                            if (gAsset != null)
+                            if (updatedDevice != null)
                             {
                                 success = true;
                                 MqEventLog.LogWarning("Updated Device with Google id:" + asset.ExternalID, MqEventLog.EventLogLevel.Normal_Logging);
@@ -1641,11 +1641,11 @@ namespace RecordImporter
                 IEnumerable<string> externalOUs = _importRule.MappedGroups.GetExternalOUs();
                 if (externalOUs != null)
                 {
-                    foreach (string OU in externalOUs)
+                    foreach (string ou in externalOUs)
                     {
-                        _importRule.Logger.LogInformation(DateTime.Now + ": Reconciling all users from the OU and children OUs: " + OU);
+                        _importRule.Logger.LogInformation(DateTime.Now + ": Reconciling all users from the OU and children OUs: " + ou);
 
-                        GetUsersInOUandChildOUs(OU, true, false);
+                        GetUsersInOUandChildOUs(ou, true, false);
 
                         _importRule.CommitLog(1);
                     }
