@@ -23,7 +23,7 @@ namespace Tests
 
         static MailEnv()
         {
-            System.Diagnostics.Process script = System.Diagnostics.Process.Start("bash", Path.Combine(TestEnv.Root, "002_MqMailCheck", "mail-servers.sh") + " " + MailDir);
+            System.Diagnostics.Process script = System.Diagnostics.Process.Start("bash", Path.Combine(TestEnv.Root, "MqMailCheck", "mail-servers.sh") + " " + MailDir);
             script.WaitForExit();
             Assert.Equal(0, script.ExitCode);
         }
@@ -31,7 +31,7 @@ namespace Tests
         public MailEnv(Action<JObject> edit = null)
         {
             Directory.CreateDirectory(Path.Combine(Dir, "mapi"));
-            foreach (string file in Directory.GetFiles(Path.Combine(TestEnv.Root, "002_MqMailCheck", "data")))
+            foreach (string file in Directory.GetFiles(Path.Combine(TestEnv.Root, "MqMailCheck", "data")))
                 File.Copy(file, Path.Combine(Dir, Path.GetFileName(file)));
             Edit(d => d["Projects"]["HelpDesk"]["MailIntegrations"][2]["Mailbox"] = Path.Combine(Dir, "mapi"));
             Edit(edit ?? (d => { }));

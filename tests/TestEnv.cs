@@ -27,7 +27,7 @@ namespace Tests
         public TestEnv(Action<JObject> editGoogle = null, Action<JObject> editPlatform = null)
         {
             Directory.CreateDirectory(Dir);
-            foreach (string file in Directory.GetFiles(Path.Combine(Root, "003_RecordImporter", "examples", "data")))
+            foreach (string file in Directory.GetFiles(Path.Combine(Root, "RecordImporter", "examples", "data")))
             {
                 File.Copy(file, Path.Combine(Dir, Path.GetFileName(file)));
             }
